@@ -92,7 +92,7 @@ public class DirectCommand : AsyncCommand<DirectSettings>
             FoldersOnly: settings.Folders,
             NoDelete: settings.NoDelete,
             UseEmptyFolders: settings.UseEmptyFolders,
-            Filter: filters);
+            Filters: filters);
 
         // Build service provider
         var services = new ServiceCollection();

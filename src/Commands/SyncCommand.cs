@@ -100,7 +100,7 @@ public static class SyncExecutor
                 {
                     return await engine.ExecuteAsync(
                         plan, backend, tenant, folder, syncMode,
-                        progressCallback: e =>
+                        onProgress: e =>
                         {
                             completed++;
                             bytesTransferred += e.Bytes;

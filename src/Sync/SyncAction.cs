@@ -2,9 +2,12 @@ namespace PhotoGallery.Cli.Sync;
 
 public enum SyncActionType
 {
-    Upload,
-    Delete,
-    Overwrite
+    CreateFolder,
+    CreateAlbum,
+    UploadFile,
+    DownloadFile,
+    DeleteFile,
+    DeleteContainer
 }
 
 /// <summary>
