@@ -47,11 +47,13 @@ public class SyncEngine
 
         var uploads = plan.Actions.Where(a => a.Type == SyncActionType.UploadFile).ToList();
         var downloads = plan.Actions.Where(a => a.Type == SyncActionType.DownloadFile).ToList();
-        var fileDeletes = plan.Actions.Where(a => a.Type == SyncActionType.DeleteFile).ToList();
+        // In Client mode deletes name local files and folders, which ExecuteClientDeletesAsync
+        // removes, so none go to the backend.
+        var fileDeletes = plan.Actions.Where(a => mode == SyncMode.Server && a.Type == SyncActionType.DeleteFile).ToList();
         // Deepest containers go first, e.g. "a/b" (one slash) before "a" (none), so children are
         // removed before their parent.
         var containerDeletes = plan.Actions
-            .Where(a => a.Type == SyncActionType.DeleteContainer)
+            .Where(a => mode == SyncMode.Server && a.Type == SyncActionType.DeleteContainer)
             .OrderByDescending(a => a.Path.Count(c => c == '/'))
             .ToList();
 
@@ -61,8 +63,7 @@ public class SyncEngine
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
-                // In Client mode creates become local directories; deletes still go to the backend
-                // here, since local removal is done by ExecuteClientDeletesAsync.
+                // In Client mode creates become local directories.
                 if (mode == SyncMode.Client)
                 {
                     // Create local directory
@@ -267,15 +268,17 @@ public class SyncEngine
         // Remaining remote children = deleted locally
         if (!options.NoDelete)
         {
-            // Deletes use the gallery node's own Path rather than the built childPath.
+            // Deletes build their path under the tenant like every other action; the gallery
+            // node's own Path starts with the tenant slug.
             foreach (var (_, remoteChild) in remoteChildren)
             {
+                var remotePath = string.IsNullOrEmpty(basePath) ? remoteChild.Slug : basePath + "/" + remoteChild.Slug;
                 if (!options.FoldersOnly)
                 {
                     foreach (var f in remoteChild.Files)
-                        plan.Actions.Add(new SyncAction(SyncActionType.DeleteFile, remoteChild.Path, f.Filename, f.SizeBytes, null, null));
+                        plan.Actions.Add(new SyncAction(SyncActionType.DeleteFile, remotePath, f.Filename, f.SizeBytes, null, null));
                 }
-                plan.Actions.Add(new SyncAction(SyncActionType.DeleteContainer, remoteChild.Path, null, null, null, null));
+                plan.Actions.Add(new SyncAction(SyncActionType.DeleteContainer, remotePath, null, null, null, null));
             }
         }
     }
