@@ -13,11 +13,6 @@ public class ApiAuthenticator
     private readonly string _account;
     private readonly string _password;
 
-    /// <summary>
-    /// Lets only one login run at a time, so concurrent first calls share one token.
-    /// </summary>
-    private readonly SemaphoreSlim _loginLock = new(1, 1);
-
     private string? _token;
 
     public ApiAuthenticator(HttpClient httpClient, string account, string password)
@@ -33,19 +28,7 @@ public class ApiAuthenticator
     /// </summary>
     public async Task<string> GetTokenAsync()
     {
-        if (_token is not null)
-            return _token;
-
-        await _loginLock.WaitAsync();
-        try
-        {
-            _token ??= await loginAsync();
-            return _token;
-        }
-        finally
-        {
-            _loginLock.Release();
-        }
+        return _token ??= await loginAsync();
     }
 
     private async Task<string> loginAsync()
@@ -54,9 +37,6 @@ public class ApiAuthenticator
         await ApiResponses.EnsureSuccessAsync(response, CancellationToken.None);
 
         var login = await response.Content.ReadFromJsonAsync<ApiLoginResponse>();
-        if (string.IsNullOrEmpty(login?.Token))
-            throw new HttpRequestException("The login answer carried no token.");
-
-        return login.Token;
+        return login!.Token;
     }
 }
