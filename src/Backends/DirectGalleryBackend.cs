@@ -101,16 +101,13 @@ public class DirectGalleryBackend : IGalleryBackend
         var mediaService = scope.ServiceProvider.GetRequiredService<IMediaService>();
 
         var internalFilename = filename;
-        // Path.GetExtension keeps the leading dot, so "a.jpg" gives ".jpg". A name without a dot
-        // gives an empty string.
-        var fileExt = Path.GetExtension(filename);
 
         var result = await mediaService.UploadFileAsync(
             tenantId: await getTenantId(scope, tenantSlug, cancellationToken),
             containerId: container.ContainerId,
             internalFilename: internalFilename,
             contentType: contentType,
-            filename: fileExt,
+            filename: filename,
             sizeInBytes: sizeBytes,
             fileStream: content,
             cancellationToken: cancellationToken);
@@ -182,10 +179,10 @@ public class DirectGalleryBackend : IGalleryBackend
         CancellationToken cancellationToken)
     {
         var childrenResult = await containerService.GetChildrenAsync(containerId, cancellationToken);
-        // If the children lookup fails, the node is treated as having no children instead of
-        // aborting the whole snapshot.
+        // A failed children lookup aborts the snapshot, since an empty node would make the sync
+        // recreate or delete what the container holds.
         if (!childrenResult.TryGet(out var children))
-            children = Array.Empty<Container>();
+            throw new InvalidOperationException($"Failed to list the children of '{path}'.");
 
         var childNodes = new List<GalleryNode>();
         var files = new List<GalleryFileInfo>();

@@ -56,7 +56,8 @@ public class CliImageProcessor : IImageProcessor
     {
         return extension.ToLowerInvariant() switch
         {
-            ".gif" => SKEncodedImageFormat.Gif,
+            // The image library has no GIF encoder, so GIF thumbnails are written as PNG.
+            ".gif" => SKEncodedImageFormat.Png,
             ".png" => SKEncodedImageFormat.Png,
             ".webp" => SKEncodedImageFormat.Webp,
             _ => SKEncodedImageFormat.Jpeg,
@@ -69,9 +70,10 @@ public class CliImageProcessor : IImageProcessor
         {
             case SKEncodedOrigin.BottomRight:
                 using (SKCanvas canvas = new SKCanvas(bitmap))
+                using (SKBitmap copy = bitmap.Copy())
                 {
                     canvas.RotateDegrees(180, bitmap.Width / 2, bitmap.Height / 2);
-                    canvas.DrawBitmap(bitmap.Copy(), 0, 0);
+                    canvas.DrawBitmap(copy, 0, 0);
                 }
                 return bitmap;
 

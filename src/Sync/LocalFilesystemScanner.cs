@@ -102,8 +102,11 @@ public static class LocalFilesystemScanner
             var part = parts[i];
             if (part.Length == 0)
                 continue;
-            int found = input.IndexOf(part, pos, StringComparison.OrdinalIgnoreCase);
-            if (found < 0)
+            // A last part after a '*' must end the name, so its last occurrence is the one to try.
+            int found = i > 0 && i == parts.Length - 1
+                ? input.LastIndexOf(part, StringComparison.OrdinalIgnoreCase)
+                : input.IndexOf(part, pos, StringComparison.OrdinalIgnoreCase);
+            if (found < pos)
                 return false;
             if (i == 0 && found != 0)
                 return false;

@@ -63,11 +63,12 @@ public class SyncEngine
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
-                // In Client mode creates become local directories.
+                // In Client mode creates become local directories; LocalFullPath holds the
+                // directory under localRoot, named as on disk.
                 if (mode == SyncMode.Client)
                 {
                     // Create local directory
-                    var localDir = resolveUnderRoot(localRoot, action.Path.Replace('/', Path.DirectorySeparatorChar));
+                    var localDir = resolveUnderRoot(localRoot, action.LocalFullPath!.Replace('/', Path.DirectorySeparatorChar));
                     Directory.CreateDirectory(localDir);
                 }
                 else
@@ -128,9 +129,10 @@ public class SyncEngine
             {
                 var fullPath = action.Path + "/" + action.Filename;
                 await using var stream = await backend.DownloadFileAsync(tenantSlug, fullPath, cancellationToken);
+                // Path names the gallery album and LocalFullPath its directory under localRoot.
                 // The filename is checked along with the path, so a gallery filename containing
                 // ".." cannot write outside localRoot.
-                var localFile = resolveUnderRoot(localRoot, action.Path.Replace('/', Path.DirectorySeparatorChar), action.Filename!);
+                var localFile = resolveUnderRoot(localRoot, action.LocalFullPath!.Replace('/', Path.DirectorySeparatorChar), action.Filename!);
                 Directory.CreateDirectory(Path.GetDirectoryName(localFile)!);
                 // FileMode.Create truncates an existing file, so a changed file is fully replaced.
                 await using var destStream = new FileStream(localFile, FileMode.Create, FileAccess.Write);
@@ -294,6 +296,7 @@ public class SyncEngine
 
             if (localChildren.TryGetValue(remoteChild.Slug, out var localChild))
             {
+                // Matched directories keep their local names, e.g. "Summer 2020" for "summer-2020".
                 if (!options.FoldersOnly && remoteChild.Type == "album")
                     syncFilesToClient(localChild, remoteChild, childPath, plan, options);
 
@@ -302,17 +305,18 @@ public class SyncEngine
             }
             else
             {
+                var localPath = string.IsNullOrEmpty(local.RelativePath) ? remoteChild.Slug : local.RelativePath + "/" + remoteChild.Slug;
                 plan.Actions.Add(new SyncAction(
                     remoteChild.Type == "album" ? SyncActionType.CreateAlbum : SyncActionType.CreateFolder,
-                    childPath, null, null, null, null));
+                    childPath, null, null, null, localPath));
 
                 if (!options.FoldersOnly)
                 {
                     foreach (var f in remoteChild.Files)
-                        plan.Actions.Add(new SyncAction(SyncActionType.DownloadFile, childPath, f.Filename, f.SizeBytes, f.ContentType, null));
+                        plan.Actions.Add(new SyncAction(SyncActionType.DownloadFile, childPath, f.Filename, f.SizeBytes, f.ContentType, localPath));
                 }
 
-                addRemoteSubtreeToClient(remoteChild, childPath, plan, options);
+                addRemoteSubtreeToClient(remoteChild, childPath, localPath, plan, options);
             }
         }
 
@@ -323,9 +327,8 @@ public class SyncEngine
             // directories go with the recursive directory delete.
             foreach (var (_, localChild) in localChildren)
             {
-                var localPath = string.IsNullOrEmpty(basePath)
-                    ? toSlug(localChild.Name)
-                    : basePath + "/" + toSlug(localChild.Name);
+                // The directory is removed by its name on disk, not by its slug.
+                var localPath = localChild.RelativePath;
 
                 foreach (var f in localChild.Files)
                     plan.Actions.Add(new SyncAction(SyncActionType.DeleteFile, localPath, f.Filename, f.SizeBytes, null, f.FullPath));
@@ -376,12 +379,12 @@ public class SyncEngine
             if (localFiles.TryGetValue(remoteFile.Filename, out var localFile))
             {
                 if (localFile.SizeBytes != remoteFile.SizeBytes)
-                    plan.Actions.Add(new SyncAction(SyncActionType.DownloadFile, path, remoteFile.Filename, remoteFile.SizeBytes, remoteFile.ContentType, null));
+                    plan.Actions.Add(new SyncAction(SyncActionType.DownloadFile, path, remoteFile.Filename, remoteFile.SizeBytes, remoteFile.ContentType, local.RelativePath));
                 localFiles.Remove(remoteFile.Filename);
             }
             else
             {
-                plan.Actions.Add(new SyncAction(SyncActionType.DownloadFile, path, remoteFile.Filename, remoteFile.SizeBytes, remoteFile.ContentType, null));
+                plan.Actions.Add(new SyncAction(SyncActionType.DownloadFile, path, remoteFile.Filename, remoteFile.SizeBytes, remoteFile.ContentType, local.RelativePath));
             }
         }
 
@@ -415,22 +418,23 @@ public class SyncEngine
         }
     }
 
-    private void addRemoteSubtreeToClient(GalleryNode remoteNode, string basePath, SyncPlan plan, SyncOptions options)
+    private void addRemoteSubtreeToClient(GalleryNode remoteNode, string basePath, string localBasePath, SyncPlan plan, SyncOptions options)
     {
         foreach (var child in remoteNode.Children)
         {
             var childPath = basePath + "/" + child.Slug;
+            var localPath = localBasePath + "/" + child.Slug;
             plan.Actions.Add(new SyncAction(
                 child.Type == "album" ? SyncActionType.CreateAlbum : SyncActionType.CreateFolder,
-                childPath, null, null, null, null));
+                childPath, null, null, null, localPath));
 
             if (!options.FoldersOnly)
             {
                 foreach (var f in child.Files)
-                    plan.Actions.Add(new SyncAction(SyncActionType.DownloadFile, childPath, f.Filename, f.SizeBytes, f.ContentType, null));
+                    plan.Actions.Add(new SyncAction(SyncActionType.DownloadFile, childPath, f.Filename, f.SizeBytes, f.ContentType, localPath));
             }
 
-            addRemoteSubtreeToClient(child, childPath, plan, options);
+            addRemoteSubtreeToClient(child, childPath, localPath, plan, options);
         }
     }
 

@@ -187,7 +187,7 @@ internal static class GalleryEndpoints
             containerId: album.ContainerId,
             internalFilename: originalName,
             contentType: http.Request.ContentType ?? "application/octet-stream",
-            filename: Path.GetExtension(originalName),
+            filename: originalName,
             sizeInBytes: buffer.Length,
             fileStream: buffer,
             uploadedByLoginId: loginIdOf(http),

@@ -49,8 +49,9 @@ public class MediaService(
 {
     /// <summary>
     /// Stores the blob, its .gfi sidecar with the human-readable path and its thumbnails, then
-    /// records the file. internalFilename is the name shown in the album and filename the blob's
-    /// extension; a file of the same name in the album is replaced.
+    /// records the file. filename is the name shown in the album, and the blob keeps its extension;
+    /// this stand-in keeps no separate internalFilename. A file of the same name in the album is
+    /// replaced.
     /// </summary>
     public async Task<Result<MediaFile>> UploadFileAsync(Guid tenantId, Guid containerId, string internalFilename, string contentType, string filename,
         long sizeInBytes, Stream fileStream, Guid? uploadedByLoginId = null, CancellationToken cancellationToken = default)
@@ -58,17 +59,17 @@ public class MediaService(
         if (!await db.Containers.OfType<Album>().AnyAsync(a => a.ContainerId == containerId, cancellationToken))
             return Result<MediaFile>.Failure("Files can only be uploaded to an album.");
 
-        var existing = await db.Files.FirstOrDefaultAsync(f => f.ContainerId == containerId && f.OriginalFilename == internalFilename, cancellationToken);
+        var existing = await db.Files.FirstOrDefaultAsync(f => f.ContainerId == containerId && f.OriginalFilename == filename, cancellationToken);
         if (existing is not null && !(await DeleteFileAsync(existing.TenantId, existing.FileId, cancellationToken)).TryGet(out _))
-            return Result<MediaFile>.Failure($"Could not replace '{internalFilename}'.");
+            return Result<MediaFile>.Failure($"Could not replace '{filename}'.");
 
         var file = new MediaFile
         {
             FileId = Guid.NewGuid(),
             TenantId = tenantId,
             ContainerId = containerId,
-            OriginalFilename = internalFilename,
-            FileExtension = filename,
+            OriginalFilename = filename,
+            FileExtension = Path.GetExtension(filename),
             SizeBytes = sizeInBytes,
             ContentType = contentType,
             UploadedAt = clock.UtcNow,
@@ -78,13 +79,13 @@ public class MediaService(
         try
         {
             await fileStorage.SaveFileAsync(tenantId, file.FileId, file.FileExtension, fileStream, cancellationToken);
-            await fileStorage.SaveGfiAsync(tenantId, file.FileId, await humanReadablePathAsync(containerId, internalFilename, cancellationToken), cancellationToken);
+            await fileStorage.SaveGfiAsync(tenantId, file.FileId, await humanReadablePathAsync(containerId, filename, cancellationToken), cancellationToken);
             await imageProcessor.CreateThumbnailsAsync(tenantId, file.FileId, file.FileExtension, cancellationToken);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             await fileStorage.DeleteFileAsync(tenantId, file.FileId, file.FileExtension, cancellationToken);
-            return Result<MediaFile>.Failure($"Could not store '{internalFilename}': {ex.Message}");
+            return Result<MediaFile>.Failure($"Could not store '{filename}': {ex.Message}");
         }
 
         db.Files.Add(file);

@@ -14,25 +14,30 @@ public class DirectTests
     {
         await using var gallery = await Gallery.StartAsync();
         using var source = SampleTree();
+        // A 4x3 GIF: the image library decodes GIF but cannot encode it.
+        source.Write("Trips/Summer 2025/c.gif", Convert.FromHexString(
+            "47494638396104000300810000ff000000ff000000ffffffff2c000000000400030000020844a831e2408d4801003b"));
 
         var (exitCode, output) = direct(gallery, "server", source);
 
         Assert.Equal(0, exitCode);
-        Assert.Contains("Uploaded: 3", output);
+        Assert.Contains("Uploaded: 4", output);
         var blobs = gallery.DataRoot.Files();
         string gfi = Assert.Single(blobs, f => f.Value.AsSpan().SequenceEqual("photos/trips/summer-2025/a.jpg"u8)).Key;
         string stem = gfi[..^".gfi".Length];
         Assert.Equal(source.Files()["Trips/Summer 2025/a.jpg"], blobs[stem + ".jpg"]);
         foreach (string size in new[] { "_thumb", "_cover", "_full" })
             Assert.Contains(stem + size + ".jpg", blobs.Keys);
-        Assert.Equal(3, GalleryFiles(gallery).Count);
+        string gif = Assert.Single(blobs, f => f.Value.AsSpan().SequenceEqual("photos/trips/summer-2025/c.gif"u8)).Key;
+        Assert.Contains(gif[..^".gfi".Length] + "_thumb.gif", blobs.Keys);
+        Assert.Equal(4, GalleryFiles(gallery).Count);
 
         using var pulled = new TempDir();
         (exitCode, output) = direct(gallery, "client", pulled);
 
         Assert.Equal(0, exitCode);
         Assert.Equal(source.Files()["Trips/Summer 2025/b.png"], pulled.Files()["trips/summer-2025/b.png"]);
-        Assert.Equal(["old-stuff/z.jpg", "trips/summer-2025/a.jpg", "trips/summer-2025/b.png"], pulled.Files().Keys.Order());
+        Assert.Equal(["old-stuff/z.jpg", "trips/summer-2025/a.jpg", "trips/summer-2025/b.png", "trips/summer-2025/c.gif"], pulled.Files().Keys.Order());
     }
 
     [Fact]
@@ -57,5 +62,11 @@ public class DirectTests
         var (exitCode, output) = direct(gallery, "sideways", source);
         Assert.Equal(1, exitCode);
         Assert.Contains("--mode must be 'server' or 'client'", output);
+
+        // "*g" matches a name ending in g, even when the name holds a g before its end.
+        using var named = new TempDir();
+        named.WriteImage("Set/img_1.jpg");
+        Assert.Equal(0, direct(gallery, "server", named, "--filter", "*g").ExitCode);
+        Assert.Equal(["photos/set/img_1.jpg"], GalleryFiles(gallery).Keys);
     }
 }

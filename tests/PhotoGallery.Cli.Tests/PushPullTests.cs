@@ -145,6 +145,23 @@ public class PushPullTests
     }
 
     [Fact]
+    public async Task Pull_keeps_the_names_of_local_directories_that_match_by_slug()
+    {
+        await using var gallery = await Gallery.StartAsync();
+        using var source = SampleTree();
+        Assert.Equal(0, SyncFolder(gallery, "push", source).ExitCode);
+        using var local = new TempDir();
+        local.Write("Trips/Summer 2025/a.jpg", source.Files()["Trips/Summer 2025/a.jpg"]);
+        local.WriteImage("My Stuff/m.jpg");
+
+        Assert.Equal(0, SyncFolder(gallery, "pull", local).ExitCode);
+
+        Assert.Equal(new[] { "Trips/Summer 2025/a.jpg", "Trips/Summer 2025/b.png", "old-stuff/z.jpg" }.Order(), local.Files().Keys.Order());
+        Assert.False(Directory.Exists(local["My Stuff"]));
+        Assert.Contains("Everything is in sync", SyncFolder(gallery, "pull", local).Output);
+    }
+
+    [Fact]
     public async Task A_failed_download_exits_1_and_bad_arguments_are_refused()
     {
         await using var gallery = await Gallery.StartAsync();
