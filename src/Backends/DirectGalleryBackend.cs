@@ -100,12 +100,10 @@ public class DirectGalleryBackend : IGalleryBackend
         var container = await resolveContainer(scope, tenantSlug, containerPath, cancellationToken);
         var mediaService = scope.ServiceProvider.GetRequiredService<IMediaService>();
 
-        var internalFilename = filename;
-
         var result = await mediaService.UploadFileAsync(
             tenantId: await getTenantId(scope, tenantSlug, cancellationToken),
             containerId: container.ContainerId,
-            internalFilename: internalFilename,
+            internalFilename: filename,
             contentType: contentType,
             filename: filename,
             sizeInBytes: sizeBytes,
@@ -137,9 +135,7 @@ public class DirectGalleryBackend : IGalleryBackend
 
         var tenantId = await getTenantId(scope, tenantSlug, cancellationToken);
         // The stream is handed to the caller, who must dispose it.
-        var stream = fileStorageService.OpenFileRead(tenantId, file.FileId, file.FileExtension);
-
-        return stream;
+        return fileStorageService.OpenFileRead(tenantId, file.FileId, file.FileExtension);
     }
 
     public async Task DeleteFileAsync(string tenantSlug, string path, CancellationToken cancellationToken = default)

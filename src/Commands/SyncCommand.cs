@@ -111,7 +111,7 @@ public static class SyncExecutor
 
                             TimeSpan elapsed = DateTime.UtcNow - startTime;
                             double speed = elapsed.TotalSeconds > 0
-                                ? (double)bytesTransferred / elapsed.TotalSeconds
+                                ? bytesTransferred / elapsed.TotalSeconds
                                 : 0;
 
                             string actionWord = e.Type switch
