@@ -29,7 +29,7 @@ public static class Program
         var services = new ServiceCollection();
         // Registered here so that commands built through the registrar can take IConfiguration in
         // their constructors.
-        services.AddSingleton<Microsoft.Extensions.Configuration.IConfiguration>(configuration);
+        services.AddSingleton<IConfiguration>(configuration);
 
         // TypeRegistrar lets Spectre.Console.Cli build commands from this service collection, so
         // the registrations above must come before it.

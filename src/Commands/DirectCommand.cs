@@ -1,7 +1,10 @@
 using System.ComponentModel;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using PhotoGallery.Cli.Backends;
 using PhotoGallery.Cli.Infrastructure;
+using PhotoGallery.Cli.Output;
+using PhotoGallery.Cli.Sync;
 using Spectre.Console;
 using Spectre.Console.Cli;
 
@@ -61,7 +64,7 @@ public class DirectCommand : AsyncCommand<DirectSettings>
     public override async Task<int> ExecuteAsync(CommandContext context, DirectSettings settings)
     {
         // Validate mode
-        if (!Enum.TryParse<PhotoGallery.Cli.Sync.SyncMode>(settings.Mode, ignoreCase: true, out var syncMode))
+        if (!Enum.TryParse<SyncMode>(settings.Mode, ignoreCase: true, out var syncMode))
         {
             AnsiConsole.MarkupLine("[red]Error:[/] --mode must be 'server' or 'client'.");
             return 1;
@@ -87,7 +90,7 @@ public class DirectCommand : AsyncCommand<DirectSettings>
         }
 
         // Build sync options
-        var options = new PhotoGallery.Cli.Sync.SyncOptions(
+        var options = new SyncOptions(
             Mode: syncMode,
             FoldersOnly: settings.Folders,
             NoDelete: settings.NoDelete,
@@ -104,13 +107,13 @@ public class DirectCommand : AsyncCommand<DirectSettings>
 
         try
         {
-            var backend = new Backends.DirectGalleryBackend(provider);
-            var engine = new PhotoGallery.Cli.Sync.SyncEngine();
-            var renderer = new PhotoGallery.Cli.Output.SyncRenderer();
+            var backend = new DirectGalleryBackend(provider);
+            var engine = new SyncEngine();
+            var renderer = new SyncRenderer();
 
             // Phase 1: scan local, load snapshot, and build plan
-            PhotoGallery.Cli.Sync.GallerySnapshot? snapshot = null;
-            PhotoGallery.Cli.Sync.LocalNode? localTree = null;
+            GallerySnapshot? snapshot = null;
+            LocalNode? localTree = null;
 
             // Scanning and snapshot loading run inside one spinner so that both status messages
             // appear in a single live display; the results are captured through the outer
@@ -120,7 +123,7 @@ public class DirectCommand : AsyncCommand<DirectSettings>
                 .StartAsync("Loading snapshots...", async ctx =>
                 {
                     ctx.Status("Scanning local folder...");
-                    localTree = PhotoGallery.Cli.Sync.LocalFilesystemScanner.Scan(folder, options);
+                    localTree = LocalFilesystemScanner.Scan(folder, options);
                     ctx.Status("Loading gallery snapshot...");
                     snapshot = await backend.GetSnapshotAsync(tenant);
                 });
@@ -166,7 +169,7 @@ public class DirectCommand : AsyncCommand<DirectSettings>
                 });
 
             // Phase 4: execute client deletes
-            if (syncMode == PhotoGallery.Cli.Sync.SyncMode.Client)
+            if (syncMode == SyncMode.Client)
             {
                 // In client mode, local deletes run as a separate step after the main execution
                 // and outside the spinner. Their failures are not added to the error count; they
