@@ -154,7 +154,7 @@ public static class Program
             new Panel(content)
                 .Border(BoxBorder.Rounded)
                 .Padding(2, 1)
-                .Header($"[bold blue] Usage Guide [/]"));
+                .Header("[bold blue] Usage Guide [/]"));
         AnsiConsole.WriteLine();
     }
 }
